@@ -54,6 +54,9 @@ namespace Config {
         }
         Console.WriteLine("Backup of original file created:");
         Console.WriteLine(string.Format("     {0}", backupPath));
+      } else {
+        File.Copy(fullPath, fullPath + ".preview", true);
+        fullPath += ".preview";
       }
 
       if (unconfig) {
@@ -61,7 +64,7 @@ namespace Config {
         return 0;
       }
       if (reconfig) {
-        ReadExistingConfig();
+        if (!ReadExistingConfig()) return 3;
       }
       UnconfigWebConfig();
       UpdateWebConfig();
@@ -147,7 +150,7 @@ namespace Config {
 
       Console.WriteLine("  trustedPassword=\"********\"");
       attribute = xmlDoc.CreateAttribute("trustedPassword");
-      attribute.Value = trustedPassword;
+      attribute.Value = encryptpassword ? string.Format("{{sas001}}{0}", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(trustedPassword))) : trustedPassword;
       newElement.Attributes.Append(attribute);
 
       Console.WriteLine(string.Format("  serviceUrl=\"{0}\"", serviceUrl));
@@ -165,7 +168,6 @@ namespace Config {
       rootElement.AppendChild(newElement);
 
       if (preview) {
-        fullPath += ".preview";
         Console.WriteLine("Preview mode is set.  Original web.config file will not be modified.");
       }
       using (FileStream fs = new FileStream(fullPath, FileMode.Create, FileAccess.Write)) {
@@ -182,6 +184,7 @@ namespace Config {
       try {
         if (args.Length > 0 && args[i].Equals("\\debug")) {
           Console.WriteLine("Debug flag detected; dumping args:");
+          i = 1;
           for (int j = 1; j < args.Length; j++) {
             Console.WriteLine(string.Format("\targs[{0}]: {1}", j, args[j]));
           }
@@ -351,7 +354,7 @@ namespace Config {
       if (siteDir.Contains("{0}")) {
         siteDir = string.Format(siteDir, wssPort);
       }
-      fullPath = string.Format("{0}\\{1}", siteDir, filename);
+      fullPath = Path.Combine(siteDir, filename);
 
       Console.WriteLine("Confirming location of SharePoint site.");
       if (!Directory.Exists(siteDir)) {
