@@ -47,10 +47,11 @@ namespace Config {
             File.Delete(backupPath);
           }
           File.Copy(fullPath, backupPath);
-        } catch (IOException ex) {
+        } catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) {
           Console.WriteLine(string.Format("Error: Enable to create backup of {0}.", fullPath));
           Console.WriteLine(string.Format("         Attempted backup name: {0}", backupPath));
           Console.WriteLine(string.Format("         Details: {0}", ex.Message));
+          return 5;
         }
         Console.WriteLine("Backup of original file created:");
         Console.WriteLine(string.Format("     {0}", backupPath));
@@ -150,7 +151,7 @@ namespace Config {
 
       Console.WriteLine("  trustedPassword=\"********\"");
       attribute = xmlDoc.CreateAttribute("trustedPassword");
-      attribute.Value = encryptpassword ? string.Format("{{sas001}}{0}", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(trustedPassword))) : trustedPassword;
+      attribute.Value = encryptpassword && trustedPassword != null ? string.Format("{{sas001}}{0}", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(trustedPassword))) : trustedPassword;
       newElement.Attributes.Append(attribute);
 
       Console.WriteLine(string.Format("  serviceUrl=\"{0}\"", serviceUrl));

@@ -78,6 +78,15 @@ namespace Config.Tests {
       Assert.Single(doc.SelectNodes("/configuration/configSections/section[@name='sasWebParts']"));
       Assert.Single(doc.SelectNodes("/configuration/sasWebParts"));
       Assert.Equal("9000", Settings(WebConfig).GetAttribute("sasPort"));
+
+      // A backup that cannot be written (its name is taken by a folder) stops the run before web.config is touched.
+      foreach (string backup in Directory.GetFiles(dir, "*.bak")) File.Delete(backup);
+      for (int s = 0; s < 30; s++) Directory.CreateDirectory(Path.Combine(dir, DateTime.Now.AddSeconds(s).ToString("'web.config_'yyyy_MM_dd_HH_mm_ss'.bak'")));
+      byte[] configured = File.ReadAllBytes(WebConfig);
+      var noBackup = Configure("/sasport", "9001");
+      Assert.Equal(5, noBackup.code);
+      Assert.DoesNotContain("Backup of original file created", noBackup.output);
+      Assert.Equal(configured, File.ReadAllBytes(WebConfig));
     }
 
     [Fact]
@@ -142,6 +151,12 @@ namespace Config.Tests {
       Assert.Equal(storedPassword, settings.GetAttribute("trustedPassword"));
       Assert.Equal("http://svc/", settings.GetAttribute("serviceUrl"));
       Assert.Equal("imp1", settings.GetAttribute("impersonationId"));
+
+      // Stored settings without a password are rewritten without one.
+      File.WriteAllText(WebConfig, File.ReadAllText(WebConfig).Replace("trustedPassword=\"" + storedPassword + "\"", ""));
+      Assert.Equal(0, Run("/reconfig", "/sitedir", dir, "/sasport", "9001").code);
+      Assert.Equal("9001", Settings(WebConfig).GetAttribute("sasPort"));
+      Assert.Equal("meta2", Settings(WebConfig).GetAttribute("sasServer"));
     }
 
     [Fact]
