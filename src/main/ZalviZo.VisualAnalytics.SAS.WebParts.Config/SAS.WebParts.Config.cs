@@ -325,9 +325,8 @@ namespace Config {
       if (String.IsNullOrEmpty(trustedPassword)) {
         attrib = element.Attributes["trustedPassword"];
         if (attrib != null) {
-          string existingPassword = attrib.Value;
           encryptpassword = false;
-          trustedPassword = existingPassword;
+          trustedPassword = attrib.Value;
           Console.WriteLine("  Existing trustedPassword found.");
         }
       }
